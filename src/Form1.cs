@@ -44,14 +44,14 @@ namespace Unlocker {
         }
 
         private void buttonEnd_Click(object sender, EventArgs e) {
-            try {
-                foreach (var process in processes) {
+            foreach (var process in processes) {
+                try {
                     Program.TraceLog("Start AlneNor: Close process: " + process.ProcessName);
                     process.Kill();
-                }
 
-            } catch (Exception exp) {
-                Program.TraceLog("Start AlneNor: Error occurred while restaring process: " + exp.Message);
+                } catch (Exception exp) {
+                    Program.TraceLog("Start AlneNor: Error occurred while restaring process: " + exp.Message);
+                }
             }
             ListProcesses();
         }

@@ -43,6 +43,7 @@ namespace Unlocker {
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 Application.Run(new Form1(iDriverType));
+                return 0;
             }
             else if (args.Length == 3) {
                 // Silent hammer mode
@@ -92,8 +93,6 @@ namespace Unlocker {
                     // Silent mode Hammer on
                     TraceLog("Start AlneNor: Silent mode.");
 
-                    // Starts empty so that a failed lookup leaves nothing to kill and still
-                    // returns 0.
                     var processes = new List<Process>();
                     try {
 
@@ -102,27 +101,27 @@ namespace Unlocker {
                             TraceLog("Start AlneNor: Check: " + filename);
                         }
 
-                        // A lookup failure is only logged; the method still returns 0, so callers
-                        // cannot tell "no lockers" from "lookup failed".
+                        // A lookup failure is logged and returns 1, so callers can tell "no lockers"
+                        // from "lookup failed".
                         try {
                             // Ok will ask here for the locking process for the driver
                             processes = FileUtil.WhoIsLocking(ImagingFiles);
 
                         } catch (Exception exp) {
                             TraceLog("Start AlneNor: Error occurred while checking process: " + exp.Message);
+                            return 1;
                         }
 
-                        // Any Kill failure, such as a process that has already exited or access
-                        // being denied, stops the loop, so later processes in the list are not
-                        // ended.
-                        try {
-                            foreach (var process in processes) {
+                        // A Kill failure, such as a process that has already exited or access
+                        // being denied, is logged and the loop goes on with the next process.
+                        foreach (var process in processes) {
+                            try {
                                 TraceLog("Start AlneNor: Close process: " + process.ProcessName);
                                 process.Kill();
-                            }
 
-                        } catch (Exception exp) {
-                            TraceLog("Start AlneNor: Error occurred while restaring process: " + exp.Message);
+                            } catch (Exception exp) {
+                                TraceLog("Start AlneNor: Error occurred while restaring process: " + exp.Message);
+                            }
                         }
 
                         // Returns 0 whether or not every locking process was ended.

@@ -18,6 +18,7 @@ namespace Unlocker.Tests {
         private readonly string logFolder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         private readonly string startFolder = Environment.CurrentDirectory;
         private readonly List<Process> holders = new List<Process>();
+        private string program = typeof(FileUtil).Assembly.Location;
 
         public UnlockerTests() {
             Directory.CreateDirectory(folder);
@@ -51,7 +52,7 @@ namespace Unlocker.Tests {
 
         // Runs the built program as its users do, in the folder, logging to the log folder
         private int Run(params string[] args) {
-            var start = new ProcessStartInfo("mono", "\"" + typeof(FileUtil).Assembly.Location + "\" " + string.Join(" ", args)) {
+            var start = new ProcessStartInfo("mono", "\"" + program + "\" " + string.Join(" ", args)) {
                 WorkingDirectory = folder, UseShellExecute = false
             };
             start.EnvironmentVariables["TMPDIR"] = logFolder;
@@ -78,6 +79,34 @@ namespace Unlocker.Tests {
         }
 
         [Fact]
+        public void WindowEndsTheOtherHoldersWhenOneHasExited() {
+            var ended = new[] { Hold("BiImgUser.dll"), Hold("spool/drivers/x64/3/BuADrvNT.dll") };
+            Environment.CurrentDirectory = folder;
+            using (var form = new Form1(6)) {
+                form.Show();
+                var first = ((ListBox)form.Controls.Find("listProcesses", true).Single()).Items[0].ToString();
+                var exited = ended.Single(holder => first.Contains("(" + holder.Id + ")"));
+                exited.Kill();
+                exited.WaitForExit();
+
+                ((Button)form.Controls.Find("buttonEnd", true).Single()).PerformClick();
+                Assert.True(ended.Single(holder => holder != exited).WaitForExit(5000));
+            }
+        }
+
+        [Fact]
+        public void WindowClosedNormallyReturnsZero() {
+            Environment.CurrentDirectory = folder;
+            EventHandler close = (sender, e) => Application.OpenForms.Cast<Form>().ToList().ForEach(form => form.Close());
+            Application.Idle += close;
+            try {
+                Assert.Equal(0, typeof(FileUtil).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "6" } }));
+            } finally {
+                Application.Idle -= close;
+            }
+        }
+
+        [Fact]
         public void SilentModeEndsEveryHolderAndLogsIt() {
             var ended = new[] { Hold("BiImgUser.dll"), Hold("spool/drivers/x64/3/BuADrvNT.dll") };
             Assert.Equal(0, Run("6", "0", "1"));
@@ -89,6 +118,18 @@ namespace Unlocker.Tests {
         public void LogFlagZeroWritesNoLog() {
             Assert.Equal(0, Run("6", "0", "0"));
             Assert.False(File.Exists(Log));
+        }
+
+        [Fact]
+        public void SilentModeReturnsOneWhenTheLookupFails() {
+            // A copy of the program without librstrtmgr.so beside it cannot look the holders up
+            var built = Path.GetDirectoryName(program);
+            foreach (var file in new[] { "Unlocker.exe", "libshlwapi.so" }) {
+                File.Copy(Path.Combine(built, file), Path.Combine(folder, file));
+            }
+            program = Path.Combine(folder, "Unlocker.exe");
+            Assert.Equal(1, Run("6", "0", "1"));
+            Assert.Contains(File.ReadAllLines(Log), line => line.Contains("Error occurred while checking process"));
         }
 
         [Fact]
