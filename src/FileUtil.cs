@@ -161,23 +161,25 @@ namespace Unlocker {
             // sign that the restart failed.
             try
             {
-                ServiceController sc = new ServiceController("Spooler");
-                if (!sc.Status.Equals(ServiceControllerStatus.Stopped))
+                using (ServiceController sc = new ServiceController("Spooler"))
                 {
-                    // When a stop is already pending, Stop is not called again. Start then runs
-                    // while the service may still be stopping.
-                    if (!sc.Status.Equals(ServiceControllerStatus.StopPending))
+                    if (!sc.Status.Equals(ServiceControllerStatus.Stopped))
                     {
-                        sc.Stop();
+                        // When a stop is already pending, Stop is not called again, but Start
+                        // still waits for the spooler to report Stopped.
+                        if (!sc.Status.Equals(ServiceControllerStatus.StopPending))
+                        {
+                            sc.Stop();
+                        }
                         // WaitForStatus has no timeout here, so this blocks until the spooler
                         // reports Stopped.
                         sc.WaitForStatus(ServiceControllerStatus.Stopped);
                     }
+                    // Start runs even when the service was already stopped, so this also starts a
+                    // stopped spooler.
+                    sc.Start();
+                    sc.WaitForStatus(ServiceControllerStatus.Running);
                 }
-                // Start runs even when the service was already stopped, so this also starts a
-                // stopped spooler.
-                sc.Start();
-                sc.WaitForStatus(ServiceControllerStatus.Running);
             }
             catch 
             {
