@@ -51,11 +51,9 @@ namespace Unlocker {
                 // Third the log flag
 
                 // Check log flag
-                string strTMP = args[2];
-                // Despite its name, iSilent holds the third argument, which is the log flag. Only
-                // the value 1 turns logging on, and unparsable text also keeps it on.
-                int iSilent = 1;
-                if (!Int32.TryParse(strTMP, out iSilent)) {
+                // Only the value 1 turns logging on, and unparsable text also keeps it on.
+                int iLogFlag = 1;
+                if (!Int32.TryParse(args[2], out iLogFlag)) {
 
                     // by default we always log
                     bEnableLog = true;
@@ -63,7 +61,7 @@ namespace Unlocker {
                 } else {
 
                     // If the value is set to one enable logs
-                    if(iSilent == 1) {
+                    if(iLogFlag == 1) {
                         bEnableLog = true;
                     } else {
                         bEnableLog = false;
@@ -82,7 +80,7 @@ namespace Unlocker {
                 // The second argument is never read in silent mode.
                 TraceLog("Start AlneNor: Driver Type: " + iDriverType);
 
-                // Always on for the hamemer
+                // Always on for the hammer
                 bSilent = true;
                 // bSilent is forced true just above, so the interactive branch below is never
                 // reached from this path.
